@@ -56,7 +56,7 @@ namespace BelriVia
             try
             {
                 using var req = new HttpRequestMessage(method, new Uri(BaseAddress, path));
-                if (Token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+                if (Token != null && BaseAddress.IsBaseOf(req.RequestUri!)) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
                 if (body != null) req.Content = JsonContent.Create(body);
                 return await Http.SendAsync(req, completion);
             }

@@ -68,19 +68,18 @@ namespace BelriVia
                 if (IsTestSigningEnabled())
                     return (true, false, "TestSigning ist bereits aktiviert.");
 
-                var psi = new ProcessStartInfo("bcdedit", "/set testsigning on")
+                var errFile = Path.Combine(Path.GetTempPath(), "EllefenGuard-bcdedit.err");
+                var psi = new ProcessStartInfo("cmd.exe", $"/c bcdedit /set testsigning on 2> \"{errFile}\"")
                 {
-                    RedirectStandardOutput = true,
-                    RedirectStandardError  = true,
-                    UseShellExecute        = false,
-                    CreateNoWindow         = true,
+                    UseShellExecute        = true,
+                    WindowStyle            = ProcessWindowStyle.Hidden,
                     Verb                   = "runas"
                 };
                 using var p = Process.Start(psi)!;
                 p.WaitForExit();
-                var err = p.StandardError.ReadToEnd();
+                var err = File.Exists(errFile) ? File.ReadAllText(errFile) : "";
 
-                if (IsTestSigningEnabled())
+                if (p.ExitCode == 0 || IsTestSigningEnabled())
                     return (true, false, "TestSigning aktiviert. Ein Neustart ist erforderlich, damit der Treiber lädt.");
 
                 // Secure Boot blockiert bcdedit

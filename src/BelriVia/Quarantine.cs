@@ -19,12 +19,23 @@ namespace BelriVia
             {
                 Directory.CreateDirectory(Folder);
                 var id = Path.Combine(Folder, Guid.NewGuid().ToString("N"));
-                File.Move(hit.FilePath, id + ".bin");
-                var bytes = await File.ReadAllBytesAsync(id + ".bin");
-                for (var i = 0; i < bytes.Length; i++) bytes[i] ^= Key;
-                await File.WriteAllBytesAsync(id + ".bin", bytes);
-                var entry = new Entry(hit.FilePath, hit.ThreatName, DateTime.Now);
-                await File.WriteAllTextAsync(id + ".json", JsonSerializer.Serialize(entry));
+                File.Move(hit.FilePath, id);
+                try
+                {
+                    var bytes = await File.ReadAllBytesAsync(id);
+                    for (var i = 0; i < bytes.Length; i++) bytes[i] ^= Key;
+                    await File.WriteAllBytesAsync(id + ".bin", bytes);
+                    var entry = new Entry(hit.FilePath, hit.ThreatName, DateTime.Now);
+                    await File.WriteAllTextAsync(id + ".json", JsonSerializer.Serialize(entry));
+                    File.Delete(id);
+                }
+                catch
+                {
+                    File.Delete(id + ".bin");
+                    File.Delete(id + ".json");
+                    File.Move(id, hit.FilePath);
+                    throw;
+                }
                 return true;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }

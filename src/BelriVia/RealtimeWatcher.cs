@@ -18,7 +18,7 @@ namespace BelriVia
             if (!enabled) return;
             foreach (var folder in Scanner.UserFolders().Where(Directory.Exists))
             {
-                var w = new FileSystemWatcher(folder);
+                var w = new FileSystemWatcher(folder) { IncludeSubdirectories = true };
                 w.Created += OnFile;
                 w.Changed += OnFile;
                 w.Renamed += OnFile;

@@ -29,6 +29,12 @@ public class ScannerTests
         var rescan = new Collect<ScanProgress>();
         Assert.Empty(await Scanner.QuickScanAsync(rescan, CancellationToken.None));
         Assert.Equal(3, rescan.Items[^1].Total);
+
+        var large = Path.Combine(home.Root, "gross.iso");
+        using (var stream = File.Create(large)) stream.SetLength(int.MaxValue + 1L);
+        Assert.False(await Quarantine.QuarantineFileAsync(new ScanHit(large, "EICAR-Test-File")));
+        Assert.True(File.Exists(large));
+        Assert.Single(await Quarantine.ListAsync());
     }
 
     [Fact]

@@ -11,6 +11,7 @@ public class UpdaterTests
         var installer = Path.Combine(home.Root, "setup.bin");
         File.WriteAllBytes(installer, Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray());
         using var backend = new Backend(("UPDATE_VERSION", "99.1.0"), ("UPDATE_FILE", installer));
+        Api.Token = (await Api.RegisterAsync($"{Guid.NewGuid():N}@example.org", "geheim1"))!.token;
 
         var (info, available, status) = await Updater.CheckAsync();
         Assert.True(available);
@@ -21,6 +22,10 @@ public class UpdaterTests
         Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Path.Combine(home.Temp, "EllefenGuard-Setup-99.1.0.exe")));
         Assert.Equal([0.0, 100.0], new[] { progress.Items[0], progress.Items[^1] });
         Assert.Contains("heruntergeladen", message);
+
+        var otherHost = Api.BaseAddress.ToString().Replace("127.0.0.1", "localhost");
+        (_, message) = await Updater.DownloadAndRunAsync(new Updater.UpdateInfo("99.1.1", otherHost + "api/me"), progress);
+        Assert.StartsWith("Download fehlgeschlagen", message);
     }
 
     [Fact]
