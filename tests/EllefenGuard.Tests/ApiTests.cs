@@ -4,7 +4,7 @@ namespace EllefenGuard.Tests;
 
 public class ApiTests
 {
-    private static string NewEmail() => $"{Guid.NewGuid():N}@example.org";
+    internal static string NewEmail() => $"{Guid.NewGuid():N}@example.org";
 
     [Fact]
     public async Task RegisterLoginAndMe()

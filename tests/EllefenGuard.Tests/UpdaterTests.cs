@@ -11,7 +11,7 @@ public class UpdaterTests
         var installer = Path.Combine(home.Root, "setup.bin");
         File.WriteAllBytes(installer, Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray());
         using var backend = new Backend(("UPDATE_VERSION", "99.1.0"), ("UPDATE_FILE", installer));
-        Api.Token = (await Api.RegisterAsync($"{Guid.NewGuid():N}@example.org", "geheim1"))!.token;
+        Api.Token = (await Api.RegisterAsync(ApiTests.NewEmail(), "geheim1"))!.token;
 
         var (info, available, status) = await Updater.CheckAsync();
         Assert.True(available);
