@@ -38,8 +38,8 @@ namespace BelriVia
                 };
                 using var p = Process.Start(psi)!;
                 p.WaitForExit();
-                var out_ = p.StandardOutput.ReadToEnd();
-                return out_.Contains("EllefenGuard");
+                var output = p.StandardOutput.ReadToEnd();
+                return output.Contains("EllefenGuard");
             }
             catch { return false; }
         }
