@@ -103,7 +103,7 @@ namespace BelriVia
         public static async Task<(bool ok, string message)> InstallAsync()
         {
             // Erst TestSigning aktivieren
-            var (tsOk, tsBlocked, tsMsg) = TryEnableTestSigning();
+            var (tsOk, _, tsMsg) = TryEnableTestSigning();
             if (!tsOk)
                 return (false, tsMsg + "\n\nLogdatei: C:\\ProgramData\\EllefenGuard\\install-driver.log");
 
